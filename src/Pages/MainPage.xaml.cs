@@ -137,6 +137,9 @@ namespace RalraDex.Pages
         public MainPage()
         {
             InitializeComponent();
+            FirmwareUpdateBtn.Content = Properties.Resources.LUpdate;
+            AgreeUpdateCheckBox.Content = Properties.Resources.LAgreeUpdate;
+            NoticeText.Text = Properties.Resources.LNotice;
             // The caption test matches any caption containing "Windows 8", which includes 8.1; on
             // such systems the page only shows the not-supported text, and no watchers or workers
             // are set up.
@@ -991,7 +994,7 @@ namespace RalraDex.Pages
         {
             ServiceController sc = new ServiceController();
             sc.ServiceName = ServiceName;
-            if (sc.Status == ServiceControllerStatus.Stopped)
+            if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(ServiceName)) && sc.Status == ServiceControllerStatus.Stopped)
             {
                 try
                 {
@@ -1814,10 +1817,14 @@ namespace RalraDex.Pages
             // seconds later, and any delete error is ignored.
             if ((bool)e.Result)
             {
-                StatusText.Text = Properties.Resources.MSG_UpdateComplete;
-                FirmwareUpdateBtn.Content = Properties.Resources.LClose;
-                FirmwareUpdateBtn.IsEnabled = true;
-                FirmwareUpdateBtn.Visibility = Visibility.Visible;
+                this.Dispatcher.Invoke(() =>
+                    {
+                        StatusText.Text = Properties.Resources.MSG_UpdateComplete;
+                        FirmwareUpdateBtn.Content = Properties.Resources.LClose;
+                        FirmwareUpdateBtn.IsEnabled = true;
+                        FirmwareUpdateBtn.Visibility = Visibility.Visible;
+                    }
+                );
 
                 Wait(3000);
 

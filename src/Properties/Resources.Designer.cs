@@ -61,6 +61,15 @@ namespace RalraDex.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to I have backed up the data on the drive and agree to update its firmware..
+        /// </summary>
+        internal static string LAgreeUpdate {
+            get {
+                return ResourceManager.GetString("LAgreeUpdate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Close.
         /// </summary>
         internal static string LClose {
@@ -79,11 +88,29 @@ namespace RalraDex.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Keep the drive plugged in during the update, and do not turn off the computer..
+        /// </summary>
+        internal static string LNotice {
+            get {
+                return ResourceManager.GetString("LNotice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Retry.
         /// </summary>
         internal static string LRetry {
             get {
                 return ResourceManager.GetString("LRetry", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update.
+        /// </summary>
+        internal static string LUpdate {
+            get {
+                return ResourceManager.GetString("LUpdate", resourceCulture);
             }
         }
         
