@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Input;
+using RalraDex.Pages.Titlelink;
 
 namespace RalraDex
 {
@@ -10,6 +12,13 @@ namespace RalraDex
         public MainWindow()
         {
             InitializeComponent();
+        }
+
+        private void AboutLabel_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            About about = new About();
+            about.Owner = this;
+            about.ShowDialog();
         }
     }
 }

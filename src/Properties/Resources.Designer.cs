@@ -133,6 +133,15 @@ namespace RalraDex.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to This program is licensed, not sold. You may use it only to update the firmware of IXNEDEX drives, and you may not copy, change or pass it on. It is provided as is, without warranty of any kind..
+        /// </summary>
+        internal static string MSG_LicenseTerms {
+            get {
+                return ResourceManager.GetString("MSG_LicenseTerms", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to More than one IXNEDEX drive is connected. Please connect only the drive to be updated..
         /// </summary>
         internal static string MSG_MoreDevice {
@@ -147,6 +156,15 @@ namespace RalraDex.Properties {
         internal static string MSG_NoDevice {
             get {
                 return ResourceManager.GetString("MSG_NoDevice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You update the firmware of your drive at your own risk. Back up the data on the drive before the update: no one is liable for data lost in the update..
+        /// </summary>
+        internal static string MSG_Statement {
+            get {
+                return ResourceManager.GetString("MSG_Statement", resourceCulture);
             }
         }
         

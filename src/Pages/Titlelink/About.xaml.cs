@@ -35,10 +35,20 @@ namespace RalraDex.Pages.Titlelink
         }
         private void StatementLabe_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            showMessageDialog(Properties.Resources.MSG_Statement);
         }
 
         private void EULABtn_Click(object sender, MouseButtonEventArgs e)
         {
+            showMessageDialog(Properties.Resources.MSG_LicenseTerms);
+        }
+
+        void showMessageDialog(string contentText)
+        {
+            MessageDialog msg = new MessageDialog();
+            msg.Owner = this;
+            msg.InfoContentTB.Text = contentText;
+            msg.ShowDialog();
         }
 
         private void okBtn_Click(object sender, RoutedEventArgs e)
