@@ -1015,13 +1015,13 @@ namespace RalraDex.Pages
                 if (!Directory.Exists(destination))
                     Directory.CreateDirectory(destination);
 
-                Stream stream = asm.GetManifestResourceStream(resourceName + "." + fileName);
+                using (Stream stream = asm.GetManifestResourceStream(resourceName + "." + fileName))
                 // The destination is concatenated, not combined, so it must end with a separator.
-                FileStream file = File.Create(destination + fileName);
-
-                stream.Seek(0, SeekOrigin.Begin);
-                stream.CopyTo(file);
-                file.Close();
+                using (FileStream file = File.Create(destination + fileName))
+                {
+                    stream.Seek(0, SeekOrigin.Begin);
+                    stream.CopyTo(file);
+                }
 
                 return true;
             }
@@ -1070,7 +1070,8 @@ namespace RalraDex.Pages
         /// <summary>
         /// Runs the unpacked tool from "&lt;base&gt;\\&lt;model&gt;\\Tool" and follows its progress
         /// through shared memory. Returns true only when the tool reports progress 100 with result
-        /// 0. Any progress outside 0 to 100 counts as failure.
+        /// 0. Any progress outside 0 to 100, or the tool ending before it reports 100, counts as
+        /// failure.
         /// </summary>
         private bool doFirmwareUpdate(string model)
         {
@@ -1131,6 +1132,9 @@ namespace RalraDex.Pages
                         {
                             // The block is polled once per second. Progress values are drawn as
                             // read, so the bar moves only as often as the tool updates it.
+                            // Whether the tool has ended is taken before the read, so its last
+                            // report is still seen.
+                            bool bExited = Pro.HasExited;
                             accesso.Read(0, out cs);
                             if (cs.lProgress != 100)
                             {
@@ -1199,6 +1203,12 @@ namespace RalraDex.Pages
                                 {
                                     return false;
                                 }
+                            }
+                            else if (bExited)
+                            {
+                                accesso.Dispose();
+                                mmf.Dispose();
+                                return false;
                             }
                             Wait(1000);
                         }
