@@ -1904,6 +1904,13 @@ namespace RalraDex.Pages
                 }
             }
 
+            // The retry is the single one: once it has ended, whatever its result, a later arrival
+            // of the drive starts no further pass.
+            if (nowStatus == FirmwareUpdateStatus.Retry)
+            {
+                m_DiskInsert.Stop();
+            }
+
             // The service stopped before flashing is restarted after every outcome, including a
             // failure that is waiting for reconnection.
             startOTBService("OTBservice");
