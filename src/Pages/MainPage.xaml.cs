@@ -915,11 +915,11 @@ namespace RalraDex.Pages
         private static void Wait(double milSeconds)
         {
             DispatcherFrame frame = new DispatcherFrame();
-            new System.Threading.Thread((System.Threading.ThreadStart)(() =>
+            new System.Threading.Thread(() =>
             {
                 System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(milSeconds));
                 frame.Continue = false;
-            })).Start();
+            }).Start();
             Dispatcher.PushFrame(frame);
         }
 
