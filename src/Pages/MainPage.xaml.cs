@@ -1124,7 +1124,7 @@ namespace RalraDex.Pages
 
                 //Read MemoryMappedFile
                 int structsize = Marshal.SizeOf(typeof(CShareStruct));
-                using (MemoryMappedViewAccessor accesso = mmf.CreateViewAccessor(0, structsize))
+                using (MemoryMappedViewAccessor accessor = mmf.CreateViewAccessor(0, structsize))
                 {
                     while (true)
                     {
@@ -1135,7 +1135,7 @@ namespace RalraDex.Pages
                             // Whether the tool has ended is taken before the read, so its last
                             // report is still seen.
                             bool bExited = Pro.HasExited;
-                            accesso.Read(0, out cs);
+                            accessor.Read(0, out cs);
                             if (cs.lProgress != 100)
                             {
                                 this.Dispatcher.Invoke(() =>
@@ -1160,13 +1160,13 @@ namespace RalraDex.Pages
 
                             if (cs.lProgress < 0 || cs.lProgress > 100)
                             {
-                                accesso.Dispose();
+                                accessor.Dispose();
                                 mmf.Dispose();
                                 return false;
                             }
                             else if (cs.lProgress == 100)
                             {
-                                accesso.Dispose();
+                                accessor.Dispose();
                                 mmf.Dispose();
 
                                 this.Dispatcher.Invoke(() =>
@@ -1206,7 +1206,7 @@ namespace RalraDex.Pages
                             }
                             else if (bExited)
                             {
-                                accesso.Dispose();
+                                accessor.Dispose();
                                 mmf.Dispose();
                                 return false;
                             }
@@ -1250,19 +1250,19 @@ namespace RalraDex.Pages
                     }
 
                     #region previous setting
-                    string probe = string.Empty; bool specialIXNEDEX310 = false;
+                    string variant = string.Empty; bool specialIXNEDEX310 = false;
                     //判斷Model
                     if (DeviceName.ToLower().EndsWith("p"))
                     {
-                        probe = "p";
+                        variant = "p";
                     }
                     else if (DeviceName.ToLower().EndsWith("c"))
                     {
-                        probe = "c";
+                        variant = "c";
                     }
                     else if (DeviceName.ToLower().EndsWith("s"))
                     {
-                        probe = "s";
+                        variant = "s";
                     }
                     else
                     {
@@ -1341,7 +1341,7 @@ namespace RalraDex.Pages
 
                             // For normal packages, the variant's Default.ini replaces the tool's
                             // copy before the serial is written into it.
-                            if (CopyFile(AppDomain.CurrentDomain.BaseDirectory + "310\\Config\\" + probe + "\\Config\\Default.ini", AppDomain.CurrentDomain.BaseDirectory + "\\310\\Tool\\Config\\Default.ini"))
+                            if (CopyFile(AppDomain.CurrentDomain.BaseDirectory + "310\\Config\\" + variant + "\\Config\\Default.ini", AppDomain.CurrentDomain.BaseDirectory + "\\310\\Tool\\Config\\Default.ini"))
                             {
                                 iniFile.IniWriteValue("TESTPROCEDURE", "SERIALBEGIN", selectItem[(int)DeviceInfos.SerialNumber], AppDomain.CurrentDomain.BaseDirectory + "\\310\\Tool\\Config\\Default.ini");
                                 iniFile.IniWriteValue("TESTPROCEDURE", "SERIALEND", selectItem[(int)DeviceInfos.SerialNumber], AppDomain.CurrentDomain.BaseDirectory + "\\310\\Tool\\Config\\Default.ini");
